@@ -6,23 +6,23 @@ namespace BugReport
 {
     static class Program
     {
-        static Mutex mutexMobileTransfer;
+        static Mutex globalMutex;
 
          static private bool IsInstanceRunning()
         {
             bool createNew = false;
-            mutexMobileTransfer = new Mutex(true, "CrashReport", out createNew);
+            globalMutex = new Mutex(true, "CrashReport", out createNew);
             return !createNew;
         }
 
          static private void ReleaseGlobalMutex()
          {
-             if (mutexMobileTransfer != null)
+             if (globalMutex != null)
              {
                  try
                  {
-                     mutexMobileTransfer.Close();
-                     mutexMobileTransfer = null;
+                     globalMutex.Close();
+                     globalMutex = null;
                  }
                  catch
                  {
