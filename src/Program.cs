@@ -59,7 +59,7 @@ namespace BugReport
 
              wSCaptureException.AddFile(dumpFile, ExceptionFileType.ExceptionCrash);
              wSCaptureException.AddFile(logFile, ExceptionFileType.ExceptionLog);
-             wSCaptureException.Upload(int.Parse(productPid), productVersion,  String.Empty, (int)(DateTime.UtcNow - DateTime.Parse("1970-01-01 00:00:00Z").ToUniversalTime()).TotalSeconds);
+             wSCaptureException.Upload(int.Parse(productPid), productVersion,  String.Empty, (int)(DateTime.UtcNow - DateTime.UnixEpoch).TotalSeconds);
          }
     }
 }
